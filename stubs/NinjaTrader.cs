@@ -139,7 +139,7 @@ namespace NinjaTrader.Gui.Chart
         /// The bar nearest to x, counted on past either end of the series.
         /// </summary>
         public int GetBarIdxByX(ChartControl chartControl, int x)
-        { return (int)Math.Round((x - chartControl.FirstX) / (double)chartControl.Spacing, MidpointRounding.AwayFromZero); }
+        { return (int)Math.Round(chartControl.GetSlotIndexByX(x), MidpointRounding.AwayFromZero); }
 
         public DateTime GetTimeByBarIdx(ChartControl chartControl, int barIndex) { return Bars.Times[barIndex]; }
 
@@ -212,8 +212,9 @@ namespace NinjaTrader.Gui.Chart
             Matrix toDevice = Control.PresentationSource.CompositionTarget.TransformToDevice;
             toDevice.Invert();
             Mouse.Position = toDevice.Transform(new Point(x, y));
-            int bar = Math.Max(0, Math.Min(ChartBars.Bars.Count - 1, ChartBars.GetBarIdxByX(Control, (int)Math.Round(x))));
-            return new ChartAnchor { Time = ChartBars.GetTimeByBarIdx(Control, bar), SlotIndex = Control.GetSlotIndexByX((int)Math.Round(x)), Price = Scale.GetValueByY(y) };
+            int pixel = (int)Math.Round(x);
+            int bar = Math.Max(0, Math.Min(ChartBars.Bars.Count - 1, ChartBars.GetBarIdxByX(Control, pixel)));
+            return new ChartAnchor { Time = ChartBars.GetTimeByBarIdx(Control, bar), SlotIndex = Control.GetSlotIndexByX(pixel), Price = Scale.GetValueByY(y) };
         }
 
         public void MouseDown(DrawingTool tool, double x, double y) { tool.OnMouseDown(Control, Panel, Scale, PointAt(x, y)); }
