@@ -183,16 +183,16 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             if (m.X < panel.X || m.X > panel.X + panel.W || m.Y < panel.Y || m.Y > panel.Y + panel.H)
                 return false;
 
-            int last = cb.Bars.Count;
+            int count = cb.Bars.Count;
             int raw = cb.GetBarIdxByX(cc, (int)Math.Round(m.X));
-            if (raw < 0 || raw >= last)
+            if (raw < 0 || raw >= count)
                 return false;
 
             int center = raw;
             double best = Math.Abs(m.X - cc.GetXByBarIndex(cb, raw));
             // Looks at up to two bars on each side of the index hit at the cursor X and keeps the
             // bar whose X is closest to it. On a tie the lower index wins.
-            for (int i = Math.Max(0, raw - 2); i <= Math.Min(last - 1, raw + 2); i++)
+            for (int i = Math.Max(0, raw - 2); i <= Math.Min(count - 1, raw + 2); i++)
             {
                 double d = Math.Abs(m.X - cc.GetXByBarIndex(cb, i));
                 if (d < best || (d == best && i < center))
@@ -203,7 +203,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             // The neighbor is on the cursor's side of the chosen bar. At either end of the series
             // it falls back to the only adjacent bar, so half the bar spacing can always be
             // measured.
-            int neighbor = m.X < centerX ? Math.Max(0, center - 1) : Math.Min(last - 1, center + 1);
+            int neighbor = m.X < centerX ? Math.Max(0, center - 1) : Math.Min(count - 1, center + 1);
             if (neighbor == center)
                 neighbor = center == 0 ? 1 : center - 1;
             double barW = Math.Max(0.5, Math.Abs(cc.GetXByBarIndex(cb, neighbor) - centerX) * 0.5);
