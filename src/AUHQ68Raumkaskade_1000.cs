@@ -446,12 +446,12 @@ namespace NinjaTrader.NinjaScript.DrawingTools
                 return cc.GetXByBarIndex(cb, (int)index);
             if (cc.BarSpacingType != BarSpacingType.Equidistant)
                 return double.NaN;
-            int ff = Math.Max(0, Math.Min(last, cb.FromIndex));
-            int ft = Math.Max(ff, Math.Min(last, cb.ToIndex));
-            if (ft <= ff)
+            int firstVisible = Math.Max(0, Math.Min(last, cb.FromIndex));
+            int lastVisible = Math.Max(firstVisible, Math.Min(last, cb.ToIndex));
+            if (lastVisible <= firstVisible)
                 return double.NaN;
-            double step = ((double)cc.GetXByBarIndex(cb, ft) - cc.GetXByBarIndex(cb, ff)) / (ft - ff);
-            return step > 0 ? cc.GetXByBarIndex(cb, ft) + (index - ft) * step : double.NaN;
+            double step = ((double)cc.GetXByBarIndex(cb, lastVisible) - cc.GetXByBarIndex(cb, firstVisible)) / (lastVisible - firstVisible);
+            return step > 0 ? cc.GetXByBarIndex(cb, lastVisible) + (index - lastVisible) * step : double.NaN;
         }
 
         private void DrawHandle(System.Windows.Point p, SharpDX.Direct2D1.Brush brush, float radius)
