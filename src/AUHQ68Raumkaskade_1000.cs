@@ -163,8 +163,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             System.Windows.PresentationSource presentation = cc.PresentationSource;
             if (presentation == null || presentation.CompositionTarget == null)
                 return false;
-            Point raw = Mouse.GetPosition(cc);
-            point = presentation.CompositionTarget.TransformToDevice.Transform(raw);
+            point = presentation.CompositionTarget.TransformToDevice.Transform(Mouse.GetPosition(cc));
             return !double.IsNaN(point.X) && !double.IsInfinity(point.X)
                 && !double.IsNaN(point.Y) && !double.IsInfinity(point.Y);
         }
