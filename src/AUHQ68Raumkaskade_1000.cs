@@ -478,7 +478,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             string text = (Q[i] / 10.0).ToString("0.0", De) + "%"; if (ShowLevelNames) text += " | " + Names[i];
             using (TextLayout layout = new TextLayout(Core.Globals.DirectWriteFactory, text, format, 2000f, 80f))
             using (SharpDX.Direct2D1.SolidColorBrush textBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, Hue(i)))
-            using (SharpDX.Direct2D1.SolidColorBrush boxBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(0, 0, 0, 255)))
+            using (SharpDX.Direct2D1.SolidColorBrush boxBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, SharpDX.Color.Black))
             {
                 float w = layout.Metrics.WidthIncludingTrailingWhitespace, h = layout.Metrics.Height;
                 float left = x - w / 2f;
@@ -554,7 +554,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
                     int[] labelOrder = { 0, 5, 7, 12, 19, 1, 2, 3, 4, 6, 8, 9, 10, 11, 13, 14, 15, 16, 17, 18, 20 };
                     foreach (int i in labelOrder) { float px; if (Label(i) && x.TryGetValue(i, out px)) DrawLabel(i, px, panel, format, occupied); }
                     using (SharpDX.Direct2D1.SolidColorBrush handle = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(190,190,190,255)))
-                    using (SharpDX.Direct2D1.SolidColorBrush background = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(0,0,0,255)))
+                    using (SharpDX.Direct2D1.SolidColorBrush background = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, SharpDX.Color.Black))
                     {
                         // Each visible grip is drawn as a black filled circle with a gray outline.
                         // The end grip is drawn only once the end resolves after the start.
